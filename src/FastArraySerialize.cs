@@ -1,0 +1,78 @@
+using System;
+using System.Collections;
+using System.IO;
+
+namespace Quest.FastData
+{
+    //-----------------------------------------------------------------------
+    /// <summary>
+    /// Serializer/deserializer for Array instances
+    /// </summary>
+    [Serializable]
+    public sealed class FastArraySerialize : FastSerialize 
+    {
+        private Type type;
+        private FastSerialize actualSerializer;
+        
+        //-----------------------------------------------------------------------
+        public FastArraySerialize( Type t )
+        {
+            this.type = t;
+            this.actualSerializer = GetSerializer( t );
+        }
+
+        //-----------------------------------------------------------------------
+        public override object Deserialize(BinaryReader inStream)
+        {
+            byte type = inStream.ReadByte();
+            switch( type )
+            {
+                case 0:
+                    {
+                        return null;
+                    }
+                case 1:
+                    {
+                        return DBNull.Value;
+                    }
+            }
+
+            uint len = inStream.ReadUInt32();
+            ArrayList items = new ArrayList();
+            for ( uint i = 0 ; i < len ; i++ )
+            {
+                items.Add( this.actualSerializer.Deserialize( inStream ) );
+            }
+            Array n = Array.CreateInstance( this.type, items.Count );
+            for ( int i = 0 ; i < items.Count ; i++ )
+            {
+                n.SetValue( items[i], i );
+            }
+            return n;
+        }
+
+        //-----------------------------------------------------------------------
+        public override bool Serialize(BinaryWriter outStream, object obj)
+        {
+            if (obj == null)
+            {
+                outStream.Write( (byte)0 );
+            }
+            else if ( obj is DBNull )
+            {
+                outStream.Write( (byte)1 );
+            }
+            else
+            {
+                Array n = (Array) obj;
+                outStream.Write( (byte)2 );
+                outStream.Write((UInt32)n.Length);
+                foreach (object o in n)
+                {
+                    this.actualSerializer.Serialize(outStream, o);
+                }
+            }
+            return true;
+        }
+    }
+}
