@@ -150,7 +150,7 @@ namespace Quest.FastData
 			internal FastTable table;
 			internal IFastViewSelection selection;
 
-			public ViewRowCollection(FastTable table, IFastViewSelection selection) : base(new FastTable.RowCollection(null))
+			public ViewRowCollection(FastTable table, IFastViewSelection selection) : base(new FastTable.RowCollection((FastTable)null))
 			{
 				this.table = table;
 				this.selection = selection;

@@ -1,0 +1,4 @@
+namespace Quest.FastData
+{
+    public delegate void FastRowChangedHandler(object sender, FastRowChangedArgs args);
+}

@@ -1,0 +1,10 @@
+namespace Quest.FastData
+{
+    public enum FastRowState
+    {
+        Current,
+        Added,
+        Modified,
+        Deleted
+    }
+}

@@ -1,0 +1,9 @@
+namespace Quest.FastData
+{
+    public enum FastRowVersion
+    {
+        Current,
+        Original,
+        Deleted
+    }
+}

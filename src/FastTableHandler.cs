@@ -1,0 +1,4 @@
+namespace Quest.FastData
+{
+    public delegate void FastTableHandler(object sender, FastTableArgs args);
+}
