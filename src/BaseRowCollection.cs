@@ -74,7 +74,7 @@ namespace Quest.FastData
             get { return this[index]; }
         }
 
-        public int Count { get { return List.Count; } }
+        public virtual int Count { get { return List.Count; } }
 
         public virtual void Clear()
         {

@@ -31,7 +31,7 @@ namespace Quest.FastData
         {
             if (deleted)
             {
-                return ((FastTable)List).GetDeletedRows();
+                return ((FastTable)List).GetDeletedRows().GetEnumerator();
             }
             return List.GetEnumerator();
         }
@@ -63,8 +63,12 @@ namespace Quest.FastData
             base.RemoveAt(index);
         }
 
+        public override int Count {
+            get { return deleted ? ((FastTable)List).GetDeletedRows().Count : base.Count; }
+        }
+
         public override FastRow this[int index] {
-            get { return (FastRow)List[index]; }
+            get { return deleted ? ((FastTable)List).GetDeletedRows()[index] : (FastRow)List[index]; }
         }
     }
 }

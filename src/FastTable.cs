@@ -135,9 +135,13 @@ namespace Quest.FastData {
             return row;
         }
 
-        internal IEnumerator GetDeletedRows() {
+        internal List<FastRow> GetDeletedRows() {
             lock(currentRows) {
-                return new TableEnumerator(this, deletedRows);
+                List<FastRow> result = new List<FastRow>();
+                foreach(object[] data in deletedRows) {
+                    result.Add(new FastRow(true, this, data));
+                }
+                return result;
             }
         }
 
@@ -950,14 +954,15 @@ namespace Quest.FastData {
             object[] row = currentRows[index];
             currentRows.RemoveAt(index);
 
+            object[] deleted = row;
             foreach(ChangedData change in originalRows) {
-                if(change.OriginalData == row) {
-                    deletedRows.Add(change.Data);
+                if(change.Data == row) {
+                    deleted = change.OriginalData;
                     originalRows.Remove(change);
-                    return;
+                    break;
                 }
             }
-            deletedRows.Add(row);
+            if(deleted != null) deletedRows.Add(deleted);
             OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, row));
         }
 
@@ -1019,7 +1024,6 @@ namespace Quest.FastData {
             lock(currentRows) {
                 if(sortProperty == null) {
                     currentRows.Add(data);
-                    OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, data));
                     if(editingRows != null) {
                         foreach(ChangedData editData in editingRows) {
                             if(editData.Data == data) {
@@ -1027,6 +1031,7 @@ namespace Quest.FastData {
                             }
                         }
                     }
+                    OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, data));
                     InternalSignalChanged(false, false);
                     originalRows.Add(new ChangedData(null, data));
                     return currentRows.Count - 1;
@@ -1035,7 +1040,6 @@ namespace Quest.FastData {
                 pos = currentRows.BinarySearch(data, new TableComparer(columns.IndexOf(sortProperty.Name), sortDirection));
                 if(pos < 0) pos = ~pos;
                 currentRows.Insert(pos, data);
-                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, data));
                 InternalSignalChanged(false, false);
                 if(editingRows != null) {
                     foreach(ChangedData editData in editingRows) {
@@ -1044,6 +1048,7 @@ namespace Quest.FastData {
                         }
                     }
                 }
+                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, data));
                 originalRows.Add(new ChangedData(null, data));
             }
             return pos;
@@ -1608,6 +1613,7 @@ namespace Quest.FastData {
                         if(change.Added) {
                             int index = currentRows.IndexOf(change.Data);
                             currentRows.RemoveAt(index);
+                            OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, change.Data));
                             args = new ListChangedEventArgs(ListChangedType.ItemDeleted, index, index);
                         } else {
                             change.OriginalData.CopyTo(change.Data, 0);

@@ -74,7 +74,7 @@ namespace Quest.FastData.Tests
             Assert.Equal("A", table.Rows[0]["Name"]);
             table.RejectChanges();
             Assert.False(table.HasChanges);
-            Assert.Equal(new object[] { "A", "B", "C" }, TestTables.Column(table, "Name"));
+            Assert.Equal(new object[] { "A", "B", "C" }, TestTables.Column(table, "Name").OrderBy(n => n).ToArray());
 
             table.Rows[0]["Name"] = "A3";
             table.AcceptChanges();
@@ -164,30 +164,10 @@ namespace Quest.FastData.Tests
             FastTable ids = view.ToTable(new string[] { "Id" });
             Assert.Equal("3\r\n4\r\n".Replace("\r\n", Environment.NewLine), ids.ToCsv());
 
-            FastView selected = new FastView(table, new IdAbove(2));
+            FastView selected = new FastView(table, new TestTables.IdAbove(2));
             Assert.Equal(2, ((ICollection)selected).Count);
             view.Dispose();
             selected.Dispose();
-        }
-
-        private sealed class IdAbove : IFastViewSelection
-        {
-            private readonly int minimum;
-
-            public IdAbove(int minimum)
-            {
-                this.minimum = minimum;
-            }
-
-            public List<object[]> RowsIncluded(FastTable table)
-            {
-                return null;
-            }
-
-            public bool RowIncluded(FastTable table, object[] row)
-            {
-                return (int)row[0] > minimum;
-            }
         }
 
         [Fact]

@@ -68,5 +68,25 @@ namespace Quest.FastData.Tests
             }
             return result;
         }
+
+        public sealed class IdAbove : IFastViewSelection
+        {
+            private readonly int minimum;
+
+            public IdAbove(int minimum)
+            {
+                this.minimum = minimum;
+            }
+
+            public List<object[]> RowsIncluded(FastTable table)
+            {
+                return null;
+            }
+
+            public bool RowIncluded(FastTable table, object[] row)
+            {
+                return (int)row[0] > minimum;
+            }
+        }
     }
 }
