@@ -1037,7 +1037,7 @@ namespace Quest.FastData {
                     return currentRows.Count - 1;
                 }
 
-                pos = currentRows.BinarySearch(data, new TableComparer(columns.IndexOf(sortProperty.Name), sortDirection));
+                pos = currentRows.BinarySearch(data, new TableComparer(sortProperty.index, sortDirection));
                 if(pos < 0) pos = ~pos;
                 currentRows.Insert(pos, data);
                 InternalSignalChanged(false, false);
@@ -1065,7 +1065,7 @@ namespace Quest.FastData {
                         InternalSignalChanged(true, false);
                         return currentRows.Count - 1;
                     }
-                    pos = currentRows.BinarySearch(data, new TableComparer(columns.IndexOf(sortProperty.Name), sortDirection));
+                    pos = currentRows.BinarySearch(data, new TableComparer(sortProperty.index, sortDirection));
                     if(pos < 0) pos = ~pos;
                     currentRows.Insert(pos, data);
                     OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAddAccepted, data));
@@ -1157,7 +1157,7 @@ namespace Quest.FastData {
             lock(currentRows) {
                 sortProperty = (TableProperty)property;
                 sortDirection = direction;
-                currentRows.Sort(new TableComparer(columns.IndexOf(property.Name), direction));
+                currentRows.Sort(new TableComparer(sortProperty.index, direction));
                 InternalSignalChanged(true, false);
             }
         }
@@ -1785,10 +1785,10 @@ namespace Quest.FastData {
             }
 
             public int Compare(object[] x, object[] y) {
-                if(direction == ListSortDirection.Ascending) {
-                    return ((IComparable)y[column]).CompareTo(x[column]);
-                }
-                return ((IComparable)x[column]).CompareTo(y[column]);
+                bool xNull = x[column] == null || x[column] is DBNull;
+                bool yNull = y[column] == null || y[column] is DBNull;
+                int result = xNull || yNull ? (xNull ? 0 : 1) - (yNull ? 0 : 1) : ((IComparable)x[column]).CompareTo(y[column]);
+                return direction == ListSortDirection.Ascending ? result : -result;
             }
 
             private readonly int column;
@@ -2231,6 +2231,10 @@ namespace Quest.FastData {
             }
 
             public void Insert(int index, object[] item) {
+                if(index == length) {
+                    Add(item);
+                    return;
+                }
                 // estimate which should be the item's chunk
                 int chunkIndex = index / InitialChunkSize;
                 if(chunkIndex >= this.list.Count)
