@@ -167,6 +167,7 @@ namespace Quest.FastData
             {
                 DontSerialize();
                 list.Insert(index, item);
+                item.PropertyChanged += new EventHandler(item_PropertyChanged);
                 if (listChanged != null)
                     listChanged(this, new ListChangedEventArgs(ListChangedType.ItemAdded, index));
             }
@@ -213,7 +214,8 @@ namespace Quest.FastData
                 DontSerialize();
                 list.Add(item);
                 // This subscription lets edits to a column's properties surface as
-                // PropertyDescriptorChanged events. RemoveAt and Clear detach it again.
+                // PropertyDescriptorChanged events. Insert and the deserializing constructor
+                // attach it too; RemoveAt and Clear detach it again.
                 item.PropertyChanged += new EventHandler(item_PropertyChanged);
                 if (listChanged != null)
                     listChanged(this, new ListChangedEventArgs(ListChangedType.ItemAdded, list.Count - 1));
@@ -265,13 +267,7 @@ namespace Quest.FastData
             // Unlike Add(FastColumn), this overload builds the column itself and returns it, so
             // the caller can set further properties on it.
             FastColumn column = new FastColumn(name, dataType, caption);
-            lock (syncRoot)
-            {
-                DontSerialize();
-                list.Add(column);
-                if (listChanged != null)
-                    listChanged(this, new ListChangedEventArgs(ListChangedType.ItemAdded, list.Count - 1));
-            }
+            Add(column);
             return column;
         }
 
@@ -513,8 +509,7 @@ namespace Quest.FastData
             catch (SerializationException)
             {
                 // This is the older form: DataColumnSerializable entries under "array", each
-                // turned back into a FastColumn. A null array leaves the list empty, and restored
-                // columns have no PropertyChanged handler attached.
+                // turned back into a FastColumn. A null array leaves the list empty.
                 DataColumnSerializable[] serColumns = (DataColumnSerializable[])info.GetValue("array", typeof(DataColumnSerializable[]));
                 if (serColumns != null)
                 {
@@ -522,6 +517,8 @@ namespace Quest.FastData
                         list.Add(colSer.GetDataColumn());
                 }
             }
+            foreach (FastColumn item in list)
+                item.PropertyChanged += new EventHandler(item_PropertyChanged);
         }
 
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)

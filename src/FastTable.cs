@@ -274,15 +274,15 @@ namespace Quest.FastData {
                                         ChangedData change = editingRows[j];
                                         if(change.Data == newObjects) {
                                             change.Data = oldObjects;
-                                            newObjects = change.OriginalData;
-                                            oldObjects = new object[newCount];
+                                            object[] original = change.OriginalData;
+                                            change.OriginalData = new object[newCount];
                                             for(int k = 0; k < e.NewIndex; k++) {
-                                                oldObjects[k] = newObjects[k];
+                                                change.OriginalData[k] = original[k];
                                             }
                                             for(int k = e.NewIndex; k < newCount - 1; k++) {
-                                                oldObjects[k + 1] = newObjects[k];
+                                                change.OriginalData[k + 1] = original[k];
                                             }
-                                            change.OriginalData = oldObjects;
+                                            editingRows[j] = change;
                                         }
                                     }
                                 }
@@ -299,20 +299,24 @@ namespace Quest.FastData {
                             int newCount = columns.Count;
                             for(int i = 0; i < currentRows.Count; i++) {
                                 object[] oldObjects = currentRows[i];
-                                for(int j = e.NewIndex + 1; j <= newCount; j++) {
-                                    oldObjects[j - 1] = oldObjects[j];
-                                }
+                                object[] newObjects = new object[newCount];
+                                Array.Copy(oldObjects, newObjects, e.NewIndex);
+                                Array.Copy(oldObjects, e.NewIndex + 1, newObjects, e.NewIndex, newCount - e.NewIndex);
+                                currentRows[i] = newObjects;
                                 if(editingRows != null) {
                                     for(int j = 0; j < editingRows.Count; j++) {
                                         ChangedData change = editingRows[j];
                                         if(change.Data == oldObjects) {
-                                            oldObjects = change.OriginalData;
-                                            for(int k = e.NewIndex + 1; k <= newCount; k++) {
-                                                oldObjects[k - 1] = oldObjects[k];
-                                            }
+                                            object[] original = change.OriginalData;
+                                            change.Data = newObjects;
+                                            change.OriginalData = new object[newCount];
+                                            Array.Copy(original, change.OriginalData, e.NewIndex);
+                                            Array.Copy(original, e.NewIndex + 1, change.OriginalData, e.NewIndex, newCount - e.NewIndex);
+                                            editingRows[j] = change;
                                         }
                                     }
                                 }
+                                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowMoved, newObjects, oldObjects));
                             }
                             if(sortProperty != null) {
                                 if(sortProperty.index > e.NewIndex) {

@@ -199,12 +199,16 @@ namespace Quest.FastData
 						}
 						goto case FastRowChangedArgs.RowOperation.RowUpdated;
 					// A moved row keeps its position in the view, but its old array is swapped for
-					// the new one so that later reference comparisons find the new array.
+					// the new one so that later reference comparisons find the new array. Rows
+					// outside the view are skipped.
 					case FastRowChangedArgs.RowOperation.RowMoved:
 						lock (this)
 						{
 							index = this.List.IndexOf(args.OldRow);
-							this.List[index] = args.NewRow;
+							if (index >= 0)
+							{
+								this.List[index] = args.NewRow;
+							}
 						}
 						goto case FastRowChangedArgs.RowOperation.RowUpdated;
 					// An update changes values inside the same array the view already holds, so
