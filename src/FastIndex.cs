@@ -120,7 +120,7 @@ namespace Quest.FastData
                 // InvalidOperationException and is treated as no match.
                 try
                 {
-                    contains = indexRows.ContainsKey(value);
+                    contains = value != null && indexRows.ContainsKey(value);
                 }
                 catch (InvalidOperationException)
                 {
@@ -154,7 +154,7 @@ namespace Quest.FastData
             // FastRow over the stored array.
             try
             {
-                contains = indexRows.ContainsKey(value);
+                contains = value != null && indexRows.ContainsKey(value);
             }
             catch (InvalidOperationException)
             {
@@ -264,11 +264,12 @@ namespace Quest.FastData
                         AddRow(args.NewRow);
                         break;
                     case FastRowChangedArgs.RowOperation.RowRemoved:
-                        // Removal finds the bucket by the row's value and blanks the slot holding
-                        // that exact array. The bucket keeps its length and the key stays.
-                        if (args.NewRow[indexColumn] != null && indexRows.ContainsKey(args.NewRow[indexColumn]))
+                        // Removal finds the bucket by the old row's value and blanks the slot holding
+                        // the new row's exact array (the same array unless an update passes both).
+                        // The bucket keeps its length and the key stays.
+                        if (args.OldRow[indexColumn] != null && indexRows.ContainsKey(args.OldRow[indexColumn]))
                         {
-                            object[][] rows = indexRows[args.NewRow[indexColumn]];
+                            object[][] rows = indexRows[args.OldRow[indexColumn]];
                             for (int i = 0; i < rows.Length; i++)
                             {
                                 if (Object.ReferenceEquals(rows[i], args.NewRow))
@@ -283,14 +284,14 @@ namespace Quest.FastData
                         object oldt = args.OldRow[indexColumn];
                         object newt = args.NewRow[indexColumn];
                         // Only a changed value moves the row. For example, "A" to "B" removes the
-                        // old array from the "A" bucket and adds the new one under "B", while
+                        // live array from the "A" bucket and adds it under "B", while
                         // equal values leave the index as it is. A null old value skips the
                         // removal.
                         bool equal = oldt != null && oldt.Equals(newt);
                         // These recursive calls re-enter the lock held here, which Monitor allows
                         // on the same thread.
                         if (oldt != null && !equal)
-                            table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, args.OldRow));
+                            table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, args.NewRow, args.OldRow));
                         if (args.NewRow[indexColumn] != null && !equal)
                             table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, args.NewRow));
                         break;

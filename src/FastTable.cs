@@ -859,8 +859,10 @@ namespace Quest.FastData {
                     notify = true;
                 }
             }
-            if(notify && listChanged != null) {
+            if(notify) {
                 OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.Reset));
+            }
+            if(notify && listChanged != null) {
                 pendingUpdate |= UpdateTypeEnum.Reset;
                 SignalChanged();
             }
@@ -1512,7 +1514,7 @@ namespace Quest.FastData {
         }
 
         IList IRelationList.GetDetailList(int index, int relationIndex) {
-            if(index < 0 || index > Count) {
+            if(index < 0 || index >= Count) {
                 return null;
             }
             return ChildRelations[relationIndex].GetView(Rows[index]);
@@ -1728,7 +1730,6 @@ namespace Quest.FastData {
                     FastRow row = (FastRow)component;
                     value = FastTable.ConvertValue(table.Columns[index], value);
                     object[] data = row.ItemArray;
-                    object[] original = null;
                     bool foundData = false;
                     bool notify = true;
                     if(table.editingRows != null) {
@@ -1744,16 +1745,14 @@ namespace Quest.FastData {
                         foreach(ChangedData change in table.originalRows) {
                             if(data == change.Data) {
                                 foundData = true;
-                                original = change.OriginalData;
                                 break;
                             }
                         }
                     }
+                    object[] original = new object[data.Length];
+                    data.CopyTo(original, 0);
                     if(!foundData) {
-                        object[] copy = new object[data.Length];
-                        data.CopyTo(copy, 0);
-                        table.originalRows.Add(new ChangedData(copy, data));
-                        original = copy;
+                        table.originalRows.Add(new ChangedData(original, data));
                     }
                     data[index] = value;
                     if(notify)

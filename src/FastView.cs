@@ -172,7 +172,7 @@ namespace Quest.FastData
 				int index;
 
 				// Every case except Reset edits List under the same lock that FastView takes on
-				// this object, then jumps to RowUpdated, which ends the switch.
+				// this object.
 				switch (args.Operation)
 				{
 					case FastRowChangedArgs.RowOperation.Reset:
@@ -189,7 +189,7 @@ namespace Quest.FastData
 								this.List.Add(args.NewRow);
 							}
 						}
-						goto case FastRowChangedArgs.RowOperation.RowUpdated;
+						break;
 					// Removal needs no selection test, because the old array is removed by
 					// reference.
 					case FastRowChangedArgs.RowOperation.RowRemoved:
@@ -197,7 +197,7 @@ namespace Quest.FastData
 						{
 							this.List.Remove(args.OldRow);
 						}
-						goto case FastRowChangedArgs.RowOperation.RowUpdated;
+						break;
 					// A moved row keeps its position in the view, but its old array is swapped for
 					// the new one so that later reference comparisons find the new array. Rows
 					// outside the view are skipped.
@@ -210,12 +210,23 @@ namespace Quest.FastData
 								this.List[index] = args.NewRow;
 							}
 						}
-						goto case FastRowChangedArgs.RowOperation.RowUpdated;
+						break;
 					// An update changes values inside the same array the view already holds, so
-					// the new values show without touching List. Whether the row still matches is
-					// not re-checked here.
+					// the new values show without touching List. The row is tested against the
+					// selection again: it joins the view when it now matches and leaves it when it
+					// no longer does.
 					case FastRowChangedArgs.RowOperation.RowUpdated:
-						// do nothing
+						lock (this)
+						{
+							index = this.List.IndexOf(args.NewRow);
+							if (this.selection.RowIncluded(this.table, args.NewRow) != index >= 0)
+							{
+								if (index >= 0)
+									this.List.RemoveAt(index);
+								else
+									this.List.Add(args.NewRow);
+							}
+						}
 						break;
 				}
 			}
@@ -673,7 +684,7 @@ namespace Quest.FastData
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -681,7 +692,7 @@ namespace Quest.FastData
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -690,7 +701,8 @@ namespace Quest.FastData
 		#region IRelationList Members
 
 		/// <summary>
-		/// Relation calls pass the index straight on to the table's implementation.
+		/// Relation calls are passed on to the table's implementation; a detail list is built for
+		/// the view's row at the index.
 		/// </summary>
 		string IRelationList.GetRelationName(int index, int relationIndex)
 		{
@@ -704,7 +716,7 @@ namespace Quest.FastData
 
 		IList IRelationList.GetDetailList(int index, int relationIndex)
 		{
-			return ((IRelationList)rows.table).GetDetailList(index, relationIndex);
+			return rows.table.GetDetailList(rows[index], relationIndex);
 		}
 
 		int IRelationList.RelationCount
