@@ -786,14 +786,13 @@ namespace Quest.FastData {
                     if(originalRows.Count > 0) {
                         RowCollection unchangedRows = new RowCollection(currentRows);
                         foreach(ChangedData change in originalRows) {
+                            unchangedRows.Remove(change.Data);
                             if(change.OriginalData == null) {
                                 conversion.LoadDataRow(result, this, null, change.Data);
                             } else {
-                                unchangedRows.Remove(change.Data);
                                 conversion.LoadDataRow(result, this, change.OriginalData, change.Data);
-                                convertTask.FinishedSteps++;
                             }
-                            convertTask.FinishedSteps++;
+                            convertTask.FinishedSteps += 2;
                             if(convertTask.Cancelled) {
                                 return null;
                             }
@@ -2146,8 +2145,6 @@ namespace Quest.FastData {
                 this.list.Add(newChunk);
                 int pos = 0;
                 foreach(object[] data in list) {
-                    ((object[][])newChunk.RowData)[pos] = data;
-                    pos++;
                     // counting iteratively will prevent chunks from ever being larger than 2048
                     if(pos == InitialChunkSize) {
                         this.length += InitialChunkSize;
@@ -2156,7 +2153,10 @@ namespace Quest.FastData {
                         newChunk.RowData = new object[InitialChunkSize][];
                         newChunk.FirstIndex = this.length;
                         this.list.Add(newChunk);
+                        pos = 0;
                     }
+                    ((object[][])newChunk.RowData)[pos] = data;
+                    pos++;
                 }
                 newChunk.Length = pos;
                 this.length += pos;

@@ -101,6 +101,8 @@ namespace Quest.FastData
                     DataColumn conversionColumn = fastColumn.GetDataColumn();
                     if (conversionColumn.DataType.Namespace != "System")
                     {
+                        object defaultValue = conversionColumn.DefaultValue;
+                        conversionColumn.DefaultValue = DBNull.Value;
                         PropertyInfo pi = conversionColumn.DataType.GetProperty("Value");
                         if (pi != null)
                         {
@@ -112,7 +114,7 @@ namespace Quest.FastData
                         }
                         if (!conversionColumn.AutoIncrement)
                         {
-                            conversionColumn.DefaultValue = ConvertItem(conversionColumn.DefaultValue);
+                            conversionColumn.DefaultValue = ConvertItem(defaultValue);
                         }
                     }
                     retTable.Columns.Add(conversionColumn);
