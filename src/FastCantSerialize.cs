@@ -8,6 +8,7 @@ namespace Quest.FastData
     /// Serializer for values that cannot be serialized; only null values are accepted.
     /// </summary>
     /// ----------------------------------------------------------------------------------
+    [Serializable]
     public sealed class FastCantSerialize : FastSerialize
     {
         /// ----------------------------------------------------------------------------------

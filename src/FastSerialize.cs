@@ -831,19 +831,26 @@ namespace Quest.FastData
          */
         public override object Deserialize(System.IO.BinaryReader inStream)
         {
-            if (inStream.ReadByte() == 0)
-                return null;
+            switch (inStream.ReadByte())
+            {
+                case 0:
+                    return null;
+                case 2:
+                    return DBNull.Value;
+            }
             return DateTime.FromBinary(inStream.ReadInt64());
         }
 
         /**
          * @exclude
+         * Writes 0 for null, 2 for DBNull and 1 before a value, so that streams written
+         * before DBNull had its own marker still read.
          */
         public override bool Serialize(System.IO.BinaryWriter outStream, object obj)
         {
             if (obj == null || obj is DBNull)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)(obj == null ? 0 : 2));
                 return true;
             }
             outStream.Write((byte)1);
@@ -861,8 +868,10 @@ namespace Quest.FastData
     {
         private readonly System.Type type;
 
-        private readonly System.Xml.XmlWriterSettings writerSettings;
-        private readonly System.Xml.XmlReaderSettings readerSettings;
+        [NonSerialized]
+        private System.Xml.XmlWriterSettings writerSettings;
+        [NonSerialized]
+        private System.Xml.XmlReaderSettings readerSettings;
 
         /**
          * @exclude
@@ -870,6 +879,17 @@ namespace Quest.FastData
         public FastXmlSerialize(System.Type type)
     {
         this.type = type;
+            CreateSettings();
+        }
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
+        {
+            CreateSettings();
+        }
+
+        private void CreateSettings()
+        {
             writerSettings = new System.Xml.XmlWriterSettings();
             writerSettings.ConformanceLevel = System.Xml.ConformanceLevel.Fragment;
             readerSettings = new System.Xml.XmlReaderSettings();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Quest.FastData
@@ -12,9 +13,16 @@ namespace Quest.FastData
     [Serializable()]
     internal sealed class FastSerializeSerialize : FastSerialize
     {
-        private readonly BinaryFormatter formatter;
+        [NonSerialized]
+        private BinaryFormatter formatter;
 
         public FastSerializeSerialize()
+        {
+            formatter = new BinaryFormatter();
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
         {
             formatter = new BinaryFormatter();
         }

@@ -2478,7 +2478,7 @@ namespace Quest.FastData {
 
             private void CheckDiskSpace() {
                 if(!warnedSpace) {
-                    string path = Path.GetTempFileName();
+                    string path = Path.GetTempPath();
                     DriveInfo info = new DriveInfo(path);
                     warnedSpace = true;
                     if(info.AvailableFreeSpace < (50 * 1024 * 1024)
@@ -2525,17 +2525,7 @@ namespace Quest.FastData {
             }
 
             public bool Contains(object[] item) {
-                foreach(Chunk chunk in list) {
-                    object[][] chunkData = chunk.RowData as object[][];
-                    if(chunkData != null) {
-                        for(int i = 0; i < chunk.Length; i++) {
-                            if(chunkData[i] == item) {
-                                return true;
-                            }
-                        }
-                    }
-                }
-                return false;
+                return IndexOf(item) >= 0;
             }
 
             public void CopyTo(object[][] array, int arrayIndex) {

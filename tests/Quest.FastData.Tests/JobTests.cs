@@ -442,6 +442,20 @@ namespace Quest.FastData.Tests
             }
             Assert.Equal(9999 * 10000 / 2, sum);
             FastUtil.CleanupSpool();
+
+            // The question asked when the temp drive is low on space, answered Yes to go on.
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
+            answer.Tick += (sender, args) =>
+            {
+                ConfirmDialog dialog = Application.OpenForms.OfType<ConfirmDialog>().FirstOrDefault();
+                if (dialog != null && dialog.Visible)
+                {
+                    answer.Stop();
+                    dialog.AcceptButton.PerformClick();
+                }
+            };
+            answer.Start();
+            Assert.Equal(DialogResult.Yes, ConfirmDialog.ShowThisDialog(12.5));
         }
 
         [Fact]
