@@ -379,7 +379,7 @@ namespace Quest.FastData {
         public void SignalChanged() {
             if(Application.OpenForms.Count > 0 && Application.OpenForms[0].Created && Application.OpenForms[0].InvokeRequired) {
                 if(changeSignal == null || changeSignal.IsCompleted)
-                    changeSignal = Application.OpenForms[0].BeginInvoke(new MethodInvoker(InternalListChanged), new object[] { this, null });
+                    changeSignal = Application.OpenForms[0].BeginInvoke(new MethodInvoker(InternalListChanged));
             } else
                 InternalListChanged();
         }

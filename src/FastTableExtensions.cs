@@ -1,8 +1,8 @@
 /*
  * Adds query helpers for FastTable. AsEnumerable wraps a table in an EnumerableFastRowCollection,
  * and CopyToFastTable builds a new table from a sequence of rows. The new table copies its columns
- * from the first row's table and receives each non-null row through AddRowAccepted, between
- * BeginLoadData and EndLoadData.
+ * from the first row's table and receives a copy of each non-null row through AddRowAccepted,
+ * between BeginLoadData and EndLoadData.
  */
 using System;
 using System.Collections;
@@ -85,7 +85,7 @@ namespace Quest.FastData
 								default:
 									throw new ArgumentOutOfRangeException("FastRowState", string.Format("invalid value: {0}", current.RowState));
 							}
-							table.AddRowAccepted(objArray);
+							table.AddRowAccepted((object[])objArray.Clone());
 						}
 					}
 					while (enumerator.MoveNext());

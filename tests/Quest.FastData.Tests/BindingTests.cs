@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Quest.FastData.Tests
+{
+    public class BindingTests
+    {
+        [Fact]
+        public void OpenWindowShowsRowsAddedInTheBackground()
+        {
+            FastTable table = TestTables.People("A", "B", "C");
+            using (FastTableVisualizerForm form = new FastTableVisualizerForm())
+            {
+                form.DataSource = table;
+                form.Show();
+                Application.DoEvents();
+                DataGridView grid = form.Controls.OfType<DataGridView>().Single();
+
+                Thread loader = new Thread(() =>
+                {
+                    table.AddRowAccepted(new object[] { 4, "D" });
+                    table.AddRowAccepted(new object[] { 5, "E" });
+                    table.SignalChanged();
+                });
+                loader.Start();
+                loader.Join();
+                for (int i = 0; i < 200 && grid.Rows.Count != 5; i++)
+                {
+                    Thread.Sleep(10);
+                    Application.DoEvents();
+                }
+                Assert.Equal(5, grid.Rows.Count);
+                Assert.Equal("E", grid.Rows[4].Cells[1].Value);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void CopiedRowsAreTheirOwn()
+        {
+            FastTable table = TestTables.People("A", "B", "C");
+            FastTable copy = table.AsEnumerable().Where(r => (int)r["Id"] >= 2).CopyToFastTable();
+            copy.Rows[0]["Name"] = "B2";
+            Assert.Equal("B", table.Rows[1]["Name"]);
+        }
+    }
+}
