@@ -12,12 +12,9 @@ namespace Quest.FastData.Tests
         public void OpenWindowShowsRowsAddedInTheBackground()
         {
             FastTable table = TestTables.People("A", "B", "C");
-            using (FastTableVisualizerForm form = new FastTableVisualizerForm())
+            DataGridView grid;
+            using (FastTableVisualizerForm form = TestTables.Show(table, out grid))
             {
-                form.DataSource = table;
-                form.Show();
-                Application.DoEvents();
-                DataGridView grid = form.Controls.OfType<DataGridView>().Single();
 
                 Thread loader = new Thread(() =>
                 {

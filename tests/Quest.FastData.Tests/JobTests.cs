@@ -516,12 +516,9 @@ namespace Quest.FastData.Tests
         public void ShowTable()
         {
             FastTable table = TestTables.People("A", "B", "C");
-            using (FastTableVisualizerForm form = new FastTableVisualizerForm())
+            DataGridView grid;
+            using (FastTableVisualizerForm form = TestTables.Show(table, out grid))
             {
-                form.DataSource = table;
-                form.Show();
-                Application.DoEvents();
-                DataGridView grid = form.Controls.OfType<DataGridView>().Single();
                 Assert.Equal(3, grid.Rows.Count);
                 Assert.Equal(2, grid.Columns.Count);
                 Assert.Equal("B", grid.Rows[1].Cells[1].Value);

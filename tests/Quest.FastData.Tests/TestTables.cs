@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using Mono.Data.Sqlite;
 
 namespace Quest.FastData.Tests
@@ -20,6 +22,19 @@ namespace Quest.FastData.Tests
                 table.AddRowAccepted(new object[] { i + 1, names[i] });
             }
             return table;
+        }
+
+        /// <summary>
+        /// Opens a FastTableVisualizerForm on the source and gives its grid.
+        /// </summary>
+        public static FastTableVisualizerForm Show(object source, out DataGridView grid)
+        {
+            FastTableVisualizerForm form = new FastTableVisualizerForm();
+            form.DataSource = source;
+            form.Show();
+            Application.DoEvents();
+            grid = form.Controls.OfType<DataGridView>().Single();
+            return form;
         }
 
         public static List<object> Column(FastTable table, string column)
