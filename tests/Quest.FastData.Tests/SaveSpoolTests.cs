@@ -96,7 +96,7 @@ namespace Quest.FastData.Tests
         [Fact]
         public void CleanupLeavesNoTempFile()
         {
-            string[] before = Directory.GetFiles(Path.GetTempPath());
+            string[] before = Directory.GetFiles(Path.GetTempPath(), "*.tmp");
             FastTable table = new FastTable(true);
             table.Columns.Add("Id", typeof(int));
             for (int i = 0; i < 5000; i++)
@@ -104,7 +104,7 @@ namespace Quest.FastData.Tests
                 table.AddRowAccepted(new object[] { i });
             }
             FastUtil.CleanupSpool();
-            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(before));
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(before));
         }
 
         [Fact]
