@@ -64,11 +64,11 @@ namespace Quest.FastData
         }
 
         public override int Count {
-            get { return deleted ? ((FastTable)List).GetDeletedRows().Count : base.Count; }
+            get { return deleted ? ((FastTable)List).DeletedCount : base.Count; }
         }
 
         public override FastRow this[int index] {
-            get { return deleted ? ((FastTable)List).GetDeletedRows()[index] : (FastRow)List[index]; }
+            get { return deleted ? ((FastTable)List).GetDeletedRow(index) : (FastRow)List[index]; }
         }
     }
 }

@@ -145,6 +145,20 @@ namespace Quest.FastData {
             }
         }
 
+        internal int DeletedCount {
+            get {
+                lock(currentRows) {
+                    return deletedRows.Count;
+                }
+            }
+        }
+
+        internal FastRow GetDeletedRow(int index) {
+            lock(currentRows) {
+                return new FastRow(true, this, deletedRows[index]);
+            }
+        }
+
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool convertAdded;
 
