@@ -757,9 +757,7 @@ namespace Quest.FastData {
                 foreach(ChangedData change in originalRows) {
                     result.Add(new FastRow(this, change.Data));
                 }
-                foreach(object[] data in deletedRows) {
-                    result.Add(new FastRow(true, this, data));
-                }
+                result.AddRange(GetDeletedRows());
             }
             return result;
         }
