@@ -8,8 +8,25 @@ namespace Quest.FastData
     {
         List<FastRelation> list = new List<FastRelation>();
 
+        /// <summary>
+        /// False for the lists that ChildRelations and ParentRelations read out of a FastSet,
+        /// whose relations the set's own collection has registered already.
+        /// </summary>
+        private readonly bool registers = true;
+
+        public FastRelationCollection()
+        {
+        }
+
+        internal FastRelationCollection(bool registers)
+        {
+            this.registers = registers;
+        }
+
         private void RegisterRelation(FastRelation item)
         {
+            if (!registers)
+                return;
             foreach (FastColumn col in item.ChildColumns)
             {
                 item.ChildTable.AddIndex(col);
@@ -18,6 +35,8 @@ namespace Quest.FastData
 
         private void UnregisterRelation(FastRelation item)
         {
+            if (!registers)
+                return;
             foreach (FastColumn col in item.ChildColumns)
             {
                 item.ChildTable.RemoveIndex(col);

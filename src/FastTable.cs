@@ -365,7 +365,8 @@ namespace Quest.FastData {
         public event FastRowChangedHandler RowChanged {
             add {
                 lock(currentRows) {
-                    rowChanged += value;
+                    // indexes go first, so that a view rebuilding through them on a Reset finds them rebuilt
+                    rowChanged = value.Target is FastIndex ? value + rowChanged : rowChanged + value;
                     currentRows.DontSpool();
                 }
             }
@@ -563,7 +564,7 @@ namespace Quest.FastData {
 
         public FastRelationCollection ChildRelations {
             get {
-                FastRelationCollection result = new FastRelationCollection();
+                FastRelationCollection result = new FastRelationCollection(false);
                 if(fastSet != null) {
                     foreach(FastRelation relation in fastSet.Relations) {
                         if(relation.ParentTable == this) {
@@ -577,7 +578,7 @@ namespace Quest.FastData {
 
         public FastRelationCollection ParentRelations {
             get {
-                FastRelationCollection result = new FastRelationCollection();
+                FastRelationCollection result = new FastRelationCollection(false);
                 if(fastSet != null) {
                     foreach(FastRelation relation in fastSet.Relations) {
                         if(relation.ChildTable == this) {
@@ -671,6 +672,9 @@ namespace Quest.FastData {
                         }
                     }
                 }
+                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.Reset));
+                pendingUpdate |= UpdateTypeEnum.Reset;
+                InternalListChanged();
             }
         }
 
@@ -1057,7 +1061,6 @@ namespace Quest.FastData {
                 pos = currentRows.BinarySearch(data, new TableComparer(sortProperty.index, sortDirection));
                 if(pos < 0) pos = ~pos;
                 currentRows.Insert(pos, data);
-                InternalSignalChanged(false, false);
                 if(editingRows != null) {
                     foreach(ChangedData editData in editingRows) {
                         if(editData.Data == data) {
@@ -1066,6 +1069,7 @@ namespace Quest.FastData {
                     }
                 }
                 OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, data));
+                InternalSignalChanged(false, false);
                 originalRows.Add(new ChangedData(null, data));
             }
             return pos;

@@ -33,8 +33,13 @@ namespace Quest.FastData
 			}
 		}
 
+		/// <summary>
+		/// Unbinds the grid, which would otherwise go on listening to its source.
+		/// </summary>
 		protected override void Dispose(bool disposing)
         {
+            if (disposing)
+				dataGridView.DataSource = null;
             if (disposing && (components != null))
 			{
 				components.Dispose();

@@ -3,7 +3,7 @@
  * match a selection, and keeps that list current by listening to the table's RowChanged event. The
  * nested ViewRowCollection owns the subscription and the matching list. FastView wraps it and
  * exposes the rows to data binding through IList, IBindingList, ITypedList and IRelationList,
- * passing schema, change notification and relations on to the table. Rows are identified by array
+ * taking schema and relations from the table and passing its change notification on. Rows are identified by array
  * reference throughout, so membership tests and removals compare the very arrays the table stores.
  * Dispose, or the finalizer, detaches the view from the table, and the view cannot be used after
  * that.
@@ -631,20 +631,37 @@ namespace Quest.FastData
 			}
 		}
 
+		private event ListChangedEventHandler listChanged;
+
 		/// <summary>
-		/// Subscribers are attached to the table's ListChanged event, so they receive the table's
-		/// notifications directly.
+		/// Subscribers receive the table's notifications through table_ListChanged, which listens
+		/// to the table while this view has subscribers.
 		/// </summary>
 		event ListChangedEventHandler IBindingList.ListChanged
 		{
 			add
 			{
-				this.rows.table.ListChanged += value;
+				if (this.listChanged == null)
+					this.rows.table.ListChanged += new ListChangedEventHandler(table_ListChanged);
+				this.listChanged += value;
 			}
 			remove
 			{
-				this.rows.table.ListChanged -= value;
+				this.listChanged -= value;
+				if (this.listChanged == null)
+					this.rows.table.ListChanged -= new ListChangedEventHandler(table_ListChanged);
 			}
+		}
+
+		/// <summary>
+		/// A table event that carries a table position reaches the view's listeners as a Reset,
+		/// since the position of a row in the view differs; the others pass on as they are.
+		/// </summary>
+		void table_ListChanged(object sender, ListChangedEventArgs e)
+		{
+			ListChangedEventHandler handler = this.listChanged;
+			if (handler != null)
+				handler(this, e.NewIndex >= 0 ? new ListChangedEventArgs(ListChangedType.Reset, -1) : e);
 		}
 
 		void IBindingList.RemoveIndex(PropertyDescriptor property)

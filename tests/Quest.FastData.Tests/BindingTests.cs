@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,6 +35,39 @@ namespace Quest.FastData.Tests
                 Assert.Equal("E", grid.Rows[4].Cells[1].Value);
                 form.Close();
             }
+        }
+
+        [Fact]
+        public void WindowOnAViewFollowsTheTable()
+        {
+            FastTable table = TestTables.People("a", "b", "a", "b", "a", "b", "a");
+            FastView view = new FastView(table, new int[] { 1 }, new object[] { "a" });
+            DataGridView grid;
+            using (FastTableVisualizerForm form = TestTables.Show(view, out grid))
+            {
+                table.Rows.RemoveAt(1);
+                table.Rows.RemoveAt(2);
+                Application.DoEvents();
+                Assert.Equal(new object[] { 1, 3, 5, 7 }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
+
+                ((IBindingList)table).ApplySort(((ITypedList)table).GetItemProperties(null)["Id"], ListSortDirection.Ascending);
+                ((IList)table).Add(new object[] { 8, "a" });
+                Assert.Equal(5, grid.Rows.Count);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void TableWorksAfterItsWindowIsClosed()
+        {
+            FastTable table = TestTables.People("A", "B", "C");
+            DataGridView grid;
+            using (FastTableVisualizerForm form = TestTables.Show(table, out grid))
+            {
+                form.Close();
+            }
+            table.Rows.RemoveAt(0);
+            Assert.Equal(2, table.Count);
         }
 
         [Fact]

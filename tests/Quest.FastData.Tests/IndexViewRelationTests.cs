@@ -85,6 +85,48 @@ namespace Quest.FastData.Tests
         }
 
         [Fact]
+        public void RejectingOneRowUpdatesIndexesAndViews()
+        {
+            FastTable table = Groups();
+            FastIndex index = table.GetColumnIndex(table.Columns["Grp"]);
+            FastView view = new FastView(table, new int[] { 1 }, new object[] { "a" });
+            table.Rows[1]["Grp"] = "a";
+            FastRow added = table.AddRow(new object[] { 4, "a" });
+            table.Rows[1].RejectChanges();
+            added.RejectChanges();
+            Assert.Equal(new object[] { 1, 3 }, Ids(index.GetFastRows("a")));
+            Assert.Equal(new object[] { 2 }, Ids(index.GetFastRows("b")));
+            Assert.Equal(new object[] { 1, 3 }, Ids(view.Rows));
+        }
+
+        [Fact]
+        public void ViewsMadeBeforeTheirIndexRebuildRight()
+        {
+            FastTable table = Groups();
+            table.RemoveIndex(table.Columns["Grp"]);
+            FastView view = new FastView(table, new int[] { 1 }, new object[] { "a" });
+            table.AddIndex(table.Columns["Grp"]);
+            table.Rows[1]["Grp"] = "a";
+            table.RejectChanges();
+            Assert.Equal(new object[] { 1, 3 }, Ids(view.Rows));
+            table.Clear();
+            Assert.Equal(0, view.Rows.Count);
+        }
+
+        [Fact]
+        public void ReadingRelationsRegistersNothing()
+        {
+            FastTable child;
+            FastTable parent = Parents(out child);
+            FastRelation relation = parent.ChildRelations[0];
+            Assert.Same(relation, child.ParentRelations[0]);
+            Assert.Equal("Children", ((IRelationList)parent).GetRelationName(0, 0));
+            Assert.Equal(1, ((IRelationList)parent).RelationCount);
+            parent.FastSet.Relations.Remove(relation);
+            Assert.Null(child.GetColumnIndex(child.Columns["ParentId"]));
+        }
+
+        [Fact]
         public void DetailListsOfViewsAndTables()
         {
             FastTable child;
