@@ -193,7 +193,9 @@ namespace Quest.FastData
                 {
                     // Replaces the entry at the same position and reports ItemChanged rather than
                     // a delete and an add. DontSerialize is not called on this path.
+                    list[index].PropertyChanged -= new EventHandler(item_PropertyChanged);
                     list[index] = value;
+                    value.PropertyChanged += new EventHandler(item_PropertyChanged);
                     if (listChanged != null)
                         listChanged(this, new ListChangedEventArgs(ListChangedType.ItemChanged, index));
                 }
@@ -214,8 +216,9 @@ namespace Quest.FastData
                 DontSerialize();
                 list.Add(item);
                 // This subscription lets edits to a column's properties surface as
-                // PropertyDescriptorChanged events. Insert and the deserializing constructor
-                // attach it too; RemoveAt and Clear detach it again.
+                // PropertyDescriptorChanged events. Insert, the indexer's setter and the
+                // deserializing constructor attach it too; RemoveAt, Clear and the indexer's
+                // setter detach it again.
                 item.PropertyChanged += new EventHandler(item_PropertyChanged);
                 if (listChanged != null)
                     listChanged(this, new ListChangedEventArgs(ListChangedType.ItemAdded, list.Count - 1));

@@ -30,10 +30,11 @@ namespace Quest.FastData {
         internal FastSerialize[] Serializers {
             get {
                 if(serializers == null) {
-                    serializers = new FastSerialize[columns.Count];
-                    for(int i = 0; i < serializers.Length; i++) {
-                        serializers[i] = FastSerialize.GetSerializer(columns[i].DataType);
+                    FastSerialize[] found = new FastSerialize[columns.Count];
+                    for(int i = 0; i < found.Length; i++) {
+                        found[i] = FastSerialize.GetSerializer(columns[i].DataType);
                     }
+                    serializers = found;
                 }
                 return serializers;
             }
@@ -1040,7 +1041,8 @@ namespace Quest.FastData {
         int IList.Add(object value) {
             FastRow row = value as FastRow;
             object[] data = row != null ? row.ItemArray : value as object[];
-            if(convertAdded) data = ConvertRow(data);
+            // a row without values, as AddNew adds, keeps the array that its edit session holds
+            if(convertAdded && Array.Exists(data, item => item != null)) data = ConvertRow(data);
             int pos;
             lock(currentRows) {
                 if(sortProperty == null) {
@@ -1744,6 +1746,8 @@ namespace Quest.FastData {
                 lock(table.currentRows) {
                     FastRow row = (FastRow)component;
                     value = FastTable.ConvertValue(table.Columns[index], value);
+                    // the row is changed in place, which a spooled chunk would lose
+                    table.currentRows.DontSpool();
                     object[] data = row.ItemArray;
                     bool foundData = false;
                     bool notify = true;

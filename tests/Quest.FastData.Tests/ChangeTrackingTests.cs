@@ -92,5 +92,24 @@ namespace Quest.FastData.Tests
             Assert.Equal(4, ((ICollection)view).Count);
             Assert.Equal(4, table.Count);
         }
+    
+
+        [Fact]
+        public void AddNewKeepsItsRowWhenAddedRowsAreConverted()
+        {
+            FastTable table = TestTables.People("Uma", "Vic");
+            table.ConvertAdded = true;
+            IBindingList list = table;
+
+            FastRow added = (FastRow)list.AddNew();
+            added["Id"] = "3";
+            added["Name"] = "Wes";
+            added.EndEdit();
+            Assert.Equal(new object[] { 3, "Wes" }, table.Rows[2].ItemArray);
+            Assert.Equal(FastRowState.Added, table.Rows[2].RowState);
+
+            ((FastRow)list.AddNew()).CancelEdit();
+            Assert.Equal(3, table.Count);
+        }
     }
 }

@@ -69,6 +69,7 @@ namespace Quest.FastData.Tests
             FastTable table = TestTables.People("A");
             table.Columns.Add("Full", typeof(string), "Full");
             table.Columns.Insert(0, new FastColumn("First"));
+            table.Columns[2] = new FastColumn("Nick", typeof(string));
             MemoryStream stream = new MemoryStream();
             table.SaveToStream(stream);
             stream.Position = 0;
@@ -80,10 +81,13 @@ namespace Quest.FastData.Tests
                 t.Columns.ListChanged += (sender, args) => changes.Add(args.ListChangedType);
                 FastUtil.RenameCaption(t, "Full", "Full name");
                 FastUtil.HideColumn(t, "First");
+                ((ITypedList)t).GetItemProperties(null);
+                FastUtil.RenameCaption(t, "Nick", "Nickname");
                 PropertyDescriptorCollection properties = ((ITypedList)t).GetItemProperties(null);
                 Assert.Equal("Full name", properties["Full"].DisplayName);
                 Assert.Equal("", properties["First"].DisplayName);
-                Assert.Equal(new[] { ListChangedType.PropertyDescriptorChanged, ListChangedType.PropertyDescriptorChanged }, changes.ToArray());
+                Assert.Equal("Nickname", properties["Nick"].DisplayName);
+                Assert.Equal(3, changes.Count(change => change == ListChangedType.PropertyDescriptorChanged));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlTypes;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Schema;
@@ -58,6 +59,13 @@ namespace Quest.FastData.Tests
             }
         }
 
+        /// <summary>
+        /// A type that no serializer handles until one is registered.
+        /// </summary>
+        public sealed class Unknown
+        {
+        }
+
         [Fact]
         public void BinaryFormatterKeepsEveryColumnType()
         {
@@ -91,6 +99,43 @@ namespace Quest.FastData.Tests
             }
             Assert.True(table.Rows.Cast<FastRow>().All(row => table.Rows.Contains(row)));
             FastUtil.CleanupSpool();
+        }
+
+        [Fact]
+        public void EditsToSpooledRowsAreKept()
+        {
+            FastTable table = new FastTable(true);
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Name");
+            for (int i = 0; i < 10000; i++)
+            {
+                table.AddRowAccepted(new object[] { i, "Row " + i });
+            }
+            // Edited on a thread of its own, so that no stack slot of this one keeps the chunk alive.
+            Thread editor = new Thread(() => table.Rows[7000]["Name"] = "edited");
+            editor.Start();
+            editor.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal("edited", table.Rows[7000]["Name"]);
+            Assert.Equal(FastRowState.Modified, table.Rows[7000].RowState);
+            FastUtil.CleanupSpool();
+        }
+
+        [Fact]
+        public void SavesOnceTheMissingSerializerIsRegistered()
+        {
+            FastTable table = new FastTable();
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Unknown", typeof(Unknown));
+            table.AddRowAccepted(new object[] { 1, null });
+            Assert.Throws<FastDataException>(() => table.SaveToStream(new MemoryStream()));
+
+            FastSerialize.RegisterTypeSerializer(typeof(Unknown), new FastCantSerialize());
+            MemoryStream stream = new MemoryStream();
+            table.SaveToStream(stream);
+            stream.Position = 0;
+            Assert.Equal(1, new FastTable(stream).Rows[0][0]);
         }
 
         [Fact]
