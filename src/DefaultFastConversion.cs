@@ -224,13 +224,13 @@ namespace Quest.FastData
                     if (useAI)
                     {
                         object o = row["IsAutoIncrement"];
-                        if (o != null && ((bool)o == true))
+                        if (o is bool && ((bool)o == true))
                         {
                             dc.AutoIncrement = true;
                         }
                     }
                     object o2 = row["AllowDBNull"];
-                    if (o2 != null && (bool)o2 == false)
+                    if (o2 is bool && (bool)o2 == false)
                         dc.AllowDBNull = false;
                     bool unique = false;
                     while (!unique)

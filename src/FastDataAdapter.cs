@@ -657,7 +657,10 @@ namespace Quest.FastData
 
         private void CheckCancel()
         {
-            new FastDataException(Resources.CommandCancelled);
+            if (cancel)
+            {
+                throw new FastDataException(Resources.CommandCancelled);
+            }
         }
 
         private void InternalFillBackground()
@@ -665,6 +668,12 @@ namespace Quest.FastData
             try
             {
                 InternalReadBackground();
+            }
+            catch (Exception exc)
+            {
+                // the worker thread has no caller to hand the failure to; Cancelled tells a cancel apart
+                Console.WriteLine("Exception filling table");
+                Console.WriteLine("{0}: {1}", exc.GetType().FullName, exc.Message);
             }
             finally
             {

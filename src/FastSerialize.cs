@@ -88,7 +88,7 @@ namespace Quest.FastData
         {
             lock (fastSerializers)
             {
-                fastSerializers.Add(type, serializer);
+                fastSerializers[type] = serializer;
             }
         }
 
@@ -127,7 +127,7 @@ namespace Quest.FastData
                     object[] o = type.GetCustomAttributes(typeof(SerializableAttribute), false);
                     if (o != null && o.Length > 0)
                     {
-                        fs = new FastSerializeSerialize();
+                        fs = new FastSerializeSerialize(type);
                     }
                     else
                     {

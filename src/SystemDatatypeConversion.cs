@@ -348,7 +348,7 @@ namespace Quest.FastData
                 if (allowAutoIncrement)
                 {
                     object value = schemaRow["IsAutoIncrement"];
-                    if (value != null)
+                    if (value is bool)
                     {
                         if ((bool)value)
                         {
@@ -357,7 +357,7 @@ namespace Quest.FastData
                     }
                 }
                 object o = schemaRow["AllowDBNull"];
-                if (o != null)
+                if (o is bool)
                 {
                     if (!(bool)o)
                     {

@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using Xunit;
 
 namespace Quest.FastData.Tests
@@ -40,6 +42,38 @@ namespace Quest.FastData.Tests
                 Assert.Equal(count, result.Rows.Count);
                 Assert.Equal(Enumerable.Range(0, count), result.Rows.Cast<DataRow>().Select(r => (int)r["Id"]).OrderBy(i => i));
             }
+        }
+
+        /// <summary>
+        /// A reader that answers only GetSchemaTable, with the given table.
+        /// </summary>
+        private sealed class SchemaReader : RealProxy
+        {
+            private readonly DataTable schema;
+
+            public SchemaReader(DataTable schema) : base(typeof(IDataReader))
+            {
+                this.schema = schema;
+            }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                return new ReturnMessage(schema, null, 0, null, (IMethodCallMessage)msg);
+            }
+        }
+
+        [Fact]
+        public void SchemaFlagsMayBeDBNull()
+        {
+            DataTable source = new DataTable();
+            source.Columns.Add("Id", typeof(int));
+            DataTable schema = source.CreateDataReader().GetSchemaTable();
+            schema.Rows[0]["IsAutoIncrement"] = DBNull.Value;
+            schema.Rows[0]["AllowDBNull"] = DBNull.Value;
+            IDataReader reader = (IDataReader)new SchemaReader(schema).GetTransparentProxy();
+
+            Assert.Equal("Id", new DefaultFastConversion().CreateTable(reader, new FastReadOptions(false, true)).Columns[0].ColumnName);
+            Assert.Equal("Id", new SystemDatatypeConversion().CreateTable(reader, new FastReadOptions(false, true)).Columns[0].ColumnName);
         }
 
         [Fact]

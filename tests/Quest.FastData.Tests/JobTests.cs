@@ -320,6 +320,9 @@ namespace Quest.FastData.Tests
                 adapter.Fill(table);
                 Assert.Equal(2, table.Count);
                 Assert.Equal("Name", table.Columns[1].ColumnName);
+
+                adapter.SchemaReady += (sender, args) => adapter.Cancel();
+                Assert.Throws<FastDataException>(() => adapter.Fill());
             }
         }
 

@@ -3,6 +3,7 @@ using System.Data.SqlTypes;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Schema;
@@ -86,6 +87,19 @@ namespace Quest.FastData.Tests
             Assert.Equal(table.ToCsv(), loaded.ToCsv());
             Assert.Equal(FastRowState.Modified, loaded.Rows[1].RowState);
             Assert.Equal(new SqlInt32(6), loaded.Rows[1]["Number", FastRowVersion.Original]);
+        }
+
+        [Fact]
+        public void LoadingBuildsNothingButTheColumnType()
+        {
+            FastTable table = new FastTable();
+            table.Columns.Add("Point", typeof(Point));
+            table.AddRowAccepted(new object[] { new Version(1, 2) });
+            MemoryStream stream = new MemoryStream();
+            table.SaveToStream(stream);
+            stream.Position = 0;
+
+            Assert.Throws<SerializationException>(() => new FastTable(stream));
         }
 
         [Fact]
