@@ -148,27 +148,30 @@ namespace Quest.FastData
         /// <returns></returns>
         public List<FastRow> GetFastRows(object value)
         {
-            List<FastRow> result = new List<FastRow>();
-            bool contains = false;
-            // Same lookup as GetRows but without taking the lock. Each match is wrapped in a new
-            // FastRow over the stored array.
-            try
+            lock (this)
             {
-                contains = value != null && indexRows.ContainsKey(value);
-            }
-            catch (InvalidOperationException)
-            {
-            }
-            if (value != null && (!(value is DBNull)))
-            {
-                if (contains)
+                List<FastRow> result = new List<FastRow>();
+                bool contains = false;
+                // Same lookup as GetRows. Each match is wrapped in a new FastRow over the stored
+                // array.
+                try
                 {
-                    foreach (object[] row in indexRows[value])
-                        if (row != null)
-                            result.Add(new FastRow(table, row));
+                    contains = value != null && indexRows.ContainsKey(value);
                 }
+                catch (InvalidOperationException)
+                {
+                }
+                if (value != null && (!(value is DBNull)))
+                {
+                    if (contains)
+                    {
+                        foreach (object[] row in indexRows[value])
+                            if (row != null)
+                                result.Add(new FastRow(table, row));
+                    }
+                }
+                return result;
             }
-            return result;
         }
 
         /// <summary>

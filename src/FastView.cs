@@ -250,7 +250,7 @@ namespace Quest.FastData
 			/// </summary>
 			protected override IEnumerator GetTableEnumerator()
 			{
-				return new FastView.ViewEnumerator(this.table, this.List);
+				return new FastView.ViewEnumerator(this.table, this.List, this);
 			}
 
 			/// <summary>
@@ -276,18 +276,20 @@ namespace Quest.FastData
 
 		/// <summary>
 		/// Walks a fixed list of row arrays and yields a new non-deleted FastRow for each one. It
-		/// locks the list object itself, not the collection that owns the list.
+		/// locks the collection that owns the list, as the changes to the list do.
 		/// </summary>
 		private sealed class ViewEnumerator : IEnumerator
 		{
 			IList list;
 			int i = -1;
 			FastTable table;
+			object syncRoot;
 
-			public ViewEnumerator(FastTable table, IList list)
+			public ViewEnumerator(FastTable table, IList list, object syncRoot)
 			{
 				this.table = table;
 				this.list = list;
+				this.syncRoot = syncRoot;
 			}
 
 			/// <summary>
@@ -296,7 +298,7 @@ namespace Quest.FastData
 			/// </summary>
 			public bool MoveNext()
 			{
-				lock (this.list)
+				lock (this.syncRoot)
 				{
 					++this.i;
 					return this.i < this.list.Count;
@@ -305,7 +307,7 @@ namespace Quest.FastData
 
 			public void Reset()
 			{
-				lock (this.list)
+				lock (this.syncRoot)
 				{
 					this.i = -1;
 				}
@@ -315,7 +317,7 @@ namespace Quest.FastData
 			{
 				get
 				{
-					lock (this.list)
+					lock (this.syncRoot)
 					{
 						return new FastRow(false, table, (object[])this.list[this.i]);
 					}
@@ -555,7 +557,7 @@ namespace Quest.FastData
 		{
 			lock (this.rows)
 			{
-				return new FastView.ViewEnumerator(rows.table, rows.List);
+				return new FastView.ViewEnumerator(rows.table, rows.List, rows);
 			}
 		}
 
