@@ -329,7 +329,7 @@ namespace Quest.FastData
 			}
 
 			// Drops the separator left after the last column.
-			if (builder.Length > 2)
+			if (builder.Length >= 2)
 			{
 				builder.Remove(builder.Length - 2, 2);
 			}

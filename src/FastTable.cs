@@ -218,6 +218,7 @@ namespace Quest.FastData {
 
                     lock(signalThreadLock) {
                         if(listChanged == null) {
+                            signalThread = null;
                             break;
                         }
 
@@ -244,6 +245,9 @@ namespace Quest.FastData {
             } catch(Exception exc) {
                 Console.WriteLine("Exception updating table");
                 Console.WriteLine("{0}: {1}", exc.GetType().FullName, exc.Message);
+                lock(signalThreadLock) {
+                    signalThread = null;
+                }
             }
         }
 
@@ -949,6 +953,9 @@ namespace Quest.FastData {
                 if(index >= 0)
                     RemoveAt(index);
             }
+            if(index < 0) {
+                return;
+            }
             if(listChanged != null && !suspendNotification) {
                 if(Application.OpenForms.Count > 0 && Application.OpenForms[0].Created && Application.OpenForms[0].InvokeRequired) {
                     InternalSignalChanged(false, false);
@@ -1337,7 +1344,7 @@ namespace Quest.FastData {
                     signalThread.Abort();
                 signalThread = null;
             }
-            lock(currentRows) {
+            if(currentRows != null) lock(currentRows) {
                 if(currentRows != null) currentRows.Dispose();
                 if(currentRows != null) deletedRows.Dispose();
                 if(currentRows != null) columns.Dispose();
@@ -2060,11 +2067,14 @@ namespace Quest.FastData {
                     }
                 } finally {
                     System.Threading.Monitor.Enter(this);
-                    for(; i < chunk.Length; i++) {
-                        data[i] = table.DeserializeRow(binaryReader);
+                    try {
+                        for(; i < chunk.Length; i++) {
+                            data[i] = table.DeserializeRow(binaryReader);
+                        }
+                    } finally {
+                        seeking = false;
+                        System.Threading.Monitor.Pulse(this);
                     }
-                    seeking = false;
-                    System.Threading.Monitor.Pulse(this);
                 }
                 return data;
             }
@@ -2549,11 +2559,9 @@ namespace Quest.FastData {
             }
 
             public void CopyTo(object[][] array, int arrayIndex) {
-                int sourceIndex = 0;
                 int arrayOff = arrayIndex;
                 foreach(Chunk chunk in list) {
-                    Array.Copy(DeserializeChunk(chunk), sourceIndex, array, arrayOff, chunk.Length);
-                    sourceIndex += chunk.Length;
+                    Array.Copy(DeserializeChunk(chunk), 0, array, arrayOff, chunk.Length);
                     arrayOff += chunk.Length;
                 }
             }
@@ -2614,8 +2622,8 @@ namespace Quest.FastData {
             }
 
             void ICollection.CopyTo(Array array, int index) {
-                for(int i = index; i < array.Length; i++) {
-                    array.SetValue(this[i], i);
+                for(int i = 0; i < length; i++) {
+                    array.SetValue(this[i], i + index);
                 }
             }
 

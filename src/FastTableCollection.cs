@@ -339,7 +339,7 @@ namespace Quest.FastData
 
         void System.Collections.ICollection.CopyTo(Array array, int index)
         {
-            list.CopyTo((FastTable[])array, index);
+            ((System.Collections.ICollection)list).CopyTo(array, index);
         }
 
         object System.Collections.ICollection.SyncRoot
