@@ -148,30 +148,11 @@ namespace Quest.FastData
         /// <returns></returns>
         public List<FastRow> GetFastRows(object value)
         {
-            lock (this)
-            {
-                List<FastRow> result = new List<FastRow>();
-                bool contains = false;
-                // Same lookup as GetRows. Each match is wrapped in a new FastRow over the stored
-                // array.
-                try
-                {
-                    contains = value != null && indexRows.ContainsKey(value);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                if (value != null && (!(value is DBNull)))
-                {
-                    if (contains)
-                    {
-                        foreach (object[] row in indexRows[value])
-                            if (row != null)
-                                result.Add(new FastRow(table, row));
-                    }
-                }
-                return result;
-            }
+            // The rows that GetRows finds under its lock, each wrapped in a new FastRow.
+            List<FastRow> result = new List<FastRow>();
+            foreach (object[] row in GetRows(value))
+                result.Add(new FastRow(table, row));
+            return result;
         }
 
         /// <summary>
