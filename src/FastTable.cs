@@ -40,10 +40,10 @@ namespace Quest.FastData {
             }
         }
 
-        private object[] ConvertRow(object[] rows) {
-            object[] result = new object[rows.Length];
-            for(int i = 0; i < rows.Length; i++) {
-                result[i] = ConvertValue(columns[i], rows[i]);
+        private object[] ConvertRow(object[] row) {
+            object[] result = new object[row.Length];
+            for(int i = 0; i < row.Length; i++) {
+                result[i] = ConvertValue(columns[i], row[i]);
             }
             return result;
         }
@@ -59,10 +59,10 @@ namespace Quest.FastData {
                         return value;
                     }
 
-                    PropertyInfo config = type.GetProperty("Value", value.GetType());
-                    if(config != null && config.CanWrite) {
+                    PropertyInfo valueProperty = type.GetProperty("Value", value.GetType());
+                    if(valueProperty != null && valueProperty.CanWrite) {
                         object newValue = Activator.CreateInstance(type);
-                        config.SetValue(newValue, value, null);
+                        valueProperty.SetValue(newValue, value, null);
                         value = newValue;
                         return value;
                     }
@@ -279,20 +279,20 @@ namespace Quest.FastData {
                     case ListChangedType.ItemAdded: {
                             int newCount = columns.Count;
                             for(int i = 0; i < currentRows.Count; i++) {
-                                object[] newObjects = currentRows[i];
-                                object[] oldObjects = new object[newCount];
+                                object[] oldObjects = currentRows[i];
+                                object[] newObjects = new object[newCount];
                                 for(int j = 0; j < e.NewIndex; j++) {
-                                    oldObjects[j] = newObjects[j];
+                                    newObjects[j] = oldObjects[j];
                                 }
                                 for(int j = e.NewIndex; j < newCount - 1; j++) {
-                                    oldObjects[j + 1] = newObjects[j];
+                                    newObjects[j + 1] = oldObjects[j];
                                 }
-                                currentRows[i] = oldObjects;
+                                currentRows[i] = newObjects;
                                 if(editingRows != null) {
                                     for(int j = 0; j < editingRows.Count; j++) {
                                         ChangedData change = editingRows[j];
-                                        if(change.Data == newObjects) {
-                                            change.Data = oldObjects;
+                                        if(change.Data == oldObjects) {
+                                            change.Data = newObjects;
                                             object[] original = change.OriginalData;
                                             change.OriginalData = new object[newCount];
                                             for(int k = 0; k < e.NewIndex; k++) {
@@ -305,7 +305,7 @@ namespace Quest.FastData {
                                         }
                                     }
                                 }
-                                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowMoved, oldObjects, newObjects));
+                                OnRowChanged(new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowMoved, newObjects, oldObjects));
                             }
                             if(sortProperty != null) {
                                 if(sortProperty.index >= e.NewIndex) {
@@ -507,7 +507,7 @@ namespace Quest.FastData {
         }
 
         private sealed class UnclosedBinaryReader : BinaryReader {
-            public UnclosedBinaryReader(Stream output) : base(output) {
+            public UnclosedBinaryReader(Stream input) : base(input) {
             }
 
             public override void Close() {
@@ -853,7 +853,7 @@ namespace Quest.FastData {
         }
 
         public void SaveToStream(Stream stream) {
-            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter();
             MemoryStream colData = new MemoryStream();
             formatter.Serialize(colData, columns);
             using(BinaryWriter writer = new UnclosedBinaryWriter(stream)) {
@@ -1399,7 +1399,7 @@ namespace Quest.FastData {
                 info.AddValue("index", tableIndex);
                 info.AddValue("tableName", TableName);
 
-                Hashtable retail = new Hashtable();
+                Hashtable serializableProperties = new Hashtable();
                 foreach(DictionaryEntry entry in extendedProperties) {
                     object[] attribs = entry.Key.GetType().GetCustomAttributes(typeof(SerializableAttribute), false);
                     if(attribs == null || attribs.Length == 0) {
@@ -1429,9 +1429,9 @@ namespace Quest.FastData {
                                 continue;
                         }
                     }
-                    retail.Add(entry.Key, entry.Value);
+                    serializableProperties.Add(entry.Key, entry.Value);
                 }
-                info.AddValue("extendedProperties", retail);
+                info.AddValue("extendedProperties", serializableProperties);
             }
         }
 
@@ -1937,8 +1937,7 @@ namespace Quest.FastData {
                             int offset = this.index - chunk.FirstIndex;
                             if(chunkData == null)
                                 chunkData = list.DeserializeChunk(chunk);
-                            object[] result = chunkData[offset];
-                            return result;
+                            return chunkData[offset];
                         }
                     }
                 }
