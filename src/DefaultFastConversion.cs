@@ -210,7 +210,7 @@ namespace Quest.FastData
             FastTable fastTable = new FastTable(options.SpoolResults);
             DataTable schemaTable = reader.GetSchemaTable();
             Hashtable ht = new Hashtable();
-            bool useAI = schemaTable.Columns.Contains("IsAutoIncrement");
+            bool useAutoIncrement = schemaTable.Columns.Contains("IsAutoIncrement");
             bool useIsIdentity = schemaTable.Columns.Contains("IsIdentity");
             foreach (DataRow row in schemaTable.Rows)
             {
@@ -221,16 +221,16 @@ namespace Quest.FastData
                     {
                         dc.ExtendedProperties["ExcludeAdapter"] = true;
                     }
-                    if (useAI)
+                    if (useAutoIncrement)
                     {
-                        object o = row["IsAutoIncrement"];
-                        if (o is bool && ((bool)o == true))
+                        object autoIncrement = row["IsAutoIncrement"];
+                        if (autoIncrement is bool && ((bool)autoIncrement == true))
                         {
                             dc.AutoIncrement = true;
                         }
                     }
-                    object o2 = row["AllowDBNull"];
-                    if (o2 is bool && (bool)o2 == false)
+                    object allowDBNull = row["AllowDBNull"];
+                    if (allowDBNull is bool && (bool)allowDBNull == false)
                         dc.AllowDBNull = false;
                     bool unique = false;
                     while (!unique)
@@ -248,12 +248,12 @@ namespace Quest.FastData
                         }
                     }
                     fastTable.Columns.Add(new FastColumn(dc));
-                    object o3 = null;
+                    object isIdentity = null;
                     if (useIsIdentity)
                     {
-                        o3 = row["IsIdentity"];
+                        isIdentity = row["IsIdentity"];
                     }
-                    if ((o3 != null) && (o3 as System.DBNull == null) && ((bool)o3) == true)
+                    if ((isIdentity != null) && (isIdentity as System.DBNull == null) && ((bool)isIdentity) == true)
                         dc.ExtendedProperties["IsIdentity"] = true;
 
                 }

@@ -188,8 +188,8 @@ namespace Quest.FastData
         {
             if (fastTable.Columns.Count != table.Columns.Count)
             {
-                object[] rorigonalRow = new object[table.Columns.Count];
-                object[] rnewRow = new object[table.Columns.Count];
+                object[] reorderedOriginalRow = new object[table.Columns.Count];
+                object[] reorderedNewRow = new object[table.Columns.Count];
                 int sourceOrd = 0;
                 int destOrd = 0;
                 foreach (FastColumn column in fastTable.Columns)
@@ -198,11 +198,11 @@ namespace Quest.FastData
                     {
                         if (originalRow != null)
                         {
-                            rorigonalRow[destOrd] = originalRow[sourceOrd];
+                            reorderedOriginalRow[destOrd] = originalRow[sourceOrd];
                         }
                         if (newRow != null)
                         {
-                            rnewRow[destOrd] = newRow[sourceOrd];
+                            reorderedNewRow[destOrd] = newRow[sourceOrd];
                         }
                         destOrd++;
                     }
@@ -210,11 +210,11 @@ namespace Quest.FastData
                 }
                 if (originalRow != null)
                 {
-                    originalRow = rorigonalRow;
+                    originalRow = reorderedOriginalRow;
                 }
                 if (newRow != null)
                 {
-                    newRow = rnewRow;
+                    newRow = reorderedNewRow;
                 }
             }
 
@@ -289,9 +289,9 @@ namespace Quest.FastData
                         {
                             val = pi.GetValue(val, null);
                         }
-                        catch (TargetInvocationException explode)
+                        catch (TargetInvocationException exc)
                         {
-                            if (explode.InnerException is NullReferenceException || explode.InnerException is SqlNullValueException)
+                            if (exc.InnerException is NullReferenceException || exc.InnerException is SqlNullValueException)
                             {
                                 return DBNull.Value;
                             }
@@ -319,8 +319,8 @@ namespace Quest.FastData
 
             DataTable schemaTable = reader.GetSchemaTable();
             Hashtable usedColumnNames = new Hashtable();
-            bool allowAutoIncrement = schemaTable.Columns.Contains("IsAutoIncrement");
-            bool identityRows = schemaTable.Columns.Contains("IsIdentity");
+            bool useAutoIncrement = schemaTable.Columns.Contains("IsAutoIncrement");
+            bool useIsIdentity = schemaTable.Columns.Contains("IsIdentity");
 
             foreach (DataRow schemaRow in schemaTable.Rows)
             {
@@ -345,7 +345,7 @@ namespace Quest.FastData
                 }
                 #endregion
 
-                if (allowAutoIncrement)
+                if (useAutoIncrement)
                 {
                     object value = schemaRow["IsAutoIncrement"];
                     if (value is bool)
@@ -383,7 +383,7 @@ namespace Quest.FastData
 
                 table.Columns.Add(new FastColumn(col));
 
-                if (identityRows)
+                if (useIsIdentity)
                 {
                     o = schemaRow["IsIdentity"];
                 }
