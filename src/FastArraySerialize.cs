@@ -24,14 +24,14 @@ namespace Quest.FastData
         //-----------------------------------------------------------------------
         public override object Deserialize(BinaryReader inStream)
         {
-            byte type = inStream.ReadByte();
-            switch( type )
+            byte marker = inStream.ReadByte();
+            switch( marker )
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     {
                         return null;
                     }
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     {
                         return DBNull.Value;
                     }
@@ -56,16 +56,16 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write( (byte)0 );
+                outStream.Write( (byte)PrimitiveType.NullObject );
             }
             else if ( obj is DBNull )
             {
-                outStream.Write( (byte)1 );
+                outStream.Write( (byte)PrimitiveType.DBNullObject );
             }
             else
             {
                 Array n = (Array) obj;
-                outStream.Write( (byte)2 );
+                outStream.Write( (byte)PrimitiveType.SerializedObject );
                 outStream.Write((UInt32)n.Length);
                 foreach (object o in n)
                 {

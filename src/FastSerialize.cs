@@ -148,11 +148,11 @@ namespace Quest.FastData
                 // as it does for design type determination.
                 if (fs == null)
                 {
-                    foreach (KeyValuePair<System.Type, FastSerialize> key in fastSerializers)
+                    foreach (KeyValuePair<System.Type, FastSerialize> pair in fastSerializers)
                     {
-                        if (key.Key.Name.Equals(type.Name))
+                        if (pair.Key.Name.Equals(type.Name))
                         {
-                            fs = key.Value;
+                            fs = pair.Value;
                             break;
                         }
                     }
@@ -180,9 +180,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -198,15 +198,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((string)obj);
             }
             return true;
@@ -226,9 +226,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -243,15 +243,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((byte)obj);
             }
             return true;
@@ -271,9 +271,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -289,15 +289,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((sbyte)obj);
             }
             return true;
@@ -317,9 +317,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -335,15 +335,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((short)obj);
             }
             return true;
@@ -364,9 +364,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -382,15 +382,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((ushort)obj);
             }
             return true;
@@ -411,9 +411,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -429,15 +429,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((uint)obj);
             }
             return true;
@@ -458,9 +458,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -476,15 +476,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((int)obj);
             }
             return true;
@@ -505,9 +505,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -523,15 +523,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((ulong)obj);
             }
             return true;
@@ -551,9 +551,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -569,15 +569,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((long)obj);
             }
             return true;
@@ -597,9 +597,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -615,15 +615,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write(Convert.ToDecimal(obj.ToString()));
             }
             return true;
@@ -643,9 +643,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 case 2:
                     return true;
@@ -661,11 +661,11 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else if (((bool)obj) == true)
             {
@@ -741,9 +741,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -759,15 +759,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((Double)obj);
             }
             return true;
@@ -787,9 +787,9 @@ namespace Quest.FastData
         {
             switch (inStream.ReadByte())
             {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 default:
                     {
@@ -805,15 +805,15 @@ namespace Quest.FastData
         {
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
             }
             else if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
             }
             else
             {
-                outStream.Write((byte)2);
+                outStream.Write((byte)PrimitiveType.SerializedObject);
                 outStream.Write((Single)obj);
             }
             return true;
@@ -903,9 +903,9 @@ namespace Quest.FastData
     {
             switch (inStream.ReadByte())
         {
-                case 0:
+                case (byte)PrimitiveType.NullObject:
                     return null;
-                case 1:
+                case (byte)PrimitiveType.DBNullObject:
                     return DBNull.Value;
                 case 2:
                     return Activator.CreateInstance(type);
@@ -929,14 +929,14 @@ namespace Quest.FastData
             //  Serialize null
             if (obj == null)
             {
-                outStream.Write((byte)0);
+                outStream.Write((byte)PrimitiveType.NullObject);
                 return true;
             }
 
             // Serialize DBNull
             if (obj is DBNull)
             {
-                outStream.Write((byte)1);
+                outStream.Write((byte)PrimitiveType.DBNullObject);
                 return true;
             }
 
