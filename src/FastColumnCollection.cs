@@ -475,7 +475,7 @@ namespace Quest.FastData
             /// Rebuilds a FastColumn with the stored settings. Extended properties are copied entry
             /// by entry onto the new column's own collection.
             /// </summary>
-            public FastColumn GetDataColumn()
+            public FastColumn GetFastColumn()
             {
                 FastColumn col = new FastColumn(this.name, Type.GetType(this.dataType));
                 col.Caption = this.caption;
@@ -517,7 +517,7 @@ namespace Quest.FastData
                 if (serColumns != null)
                 {
                     foreach (DataColumnSerializable colSer in serColumns)
-                        list.Add(colSer.GetDataColumn());
+                        list.Add(colSer.GetFastColumn());
                 }
             }
             foreach (FastColumn item in list)

@@ -17,7 +17,7 @@ namespace Quest.FastData
     {
         #region Members
 
-        private System.Data.Common.DbDataAdapter adapter;
+        private DbDataAdapter adapter;
 
         private IFastConversion conversion;
 
@@ -202,12 +202,10 @@ namespace Quest.FastData
         {
             get
             {
-                bool value;
                 lock (this)
                 {
-                    value = alive;
+                    return alive;
                 }
-                return value;
             }
         }
 
@@ -707,7 +705,7 @@ namespace Quest.FastData
             {
                 if (Application.OpenForms.Count > 0 && Application.OpenForms[0].Created && Application.OpenForms[0].InvokeRequired)
                 {
-                    Application.OpenForms[0].Invoke(new System.EventHandler(RaiseDone), new object[] { this, args });
+                    Application.OpenForms[0].Invoke(new EventHandler(RaiseDone), new object[] { this, args });
                 }
                 else
                 {

@@ -26,7 +26,7 @@ namespace Quest.FastData
         /// <summary>
         /// Each value maps to a bucket array that may hold null slots left by growth or removal.
         /// </summary>
-        private System.Collections.Generic.SortedList<object, object[][]> indexRows = new System.Collections.Generic.SortedList<object, object[][]>(new DifferentTypeComparer());
+        private SortedList<object, object[][]> indexRows = new SortedList<object, object[][]>(new DifferentTypeComparer());
         int references;
 
         /// <summary>
@@ -265,16 +265,16 @@ namespace Quest.FastData
                         }
                         break;
                     case FastRowChangedArgs.RowOperation.RowUpdated:
-                        object oldt = args.OldRow[indexColumn];
-                        object newt = args.NewRow[indexColumn];
+                        object oldValue = args.OldRow[indexColumn];
+                        object newValue = args.NewRow[indexColumn];
                         // Only a changed value moves the row. For example, "A" to "B" removes the
                         // live array from the "A" bucket and adds it under "B", while
                         // equal values leave the index as it is. A null old value skips the
                         // removal.
-                        bool equal = oldt != null && oldt.Equals(newt);
+                        bool equal = oldValue != null && oldValue.Equals(newValue);
                         // These recursive calls re-enter the lock held here, which Monitor allows
                         // on the same thread.
-                        if (oldt != null && !equal)
+                        if (oldValue != null && !equal)
                             table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, args.NewRow, args.OldRow));
                         if (args.NewRow[indexColumn] != null && !equal)
                             table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, args.NewRow));

@@ -72,7 +72,7 @@ namespace Quest.FastData
 						FastRow current = enumerator.Current;
 						if (current != null)
 						{
-							object[] objArray = null;
+							object[] values = null;
 							switch (current.RowState)
 							{
 								case FastRowState.Deleted:
@@ -80,12 +80,12 @@ namespace Quest.FastData
 								case FastRowState.Current:
 								case FastRowState.Modified:
 								case FastRowState.Added:
-									objArray = current.ItemArray;
+									values = current.ItemArray;
 									break;
 								default:
 									throw new ArgumentOutOfRangeException("FastRowState", string.Format("invalid value: {0}", current.RowState));
 							}
-							table.AddRowAccepted((object[])objArray.Clone());
+							table.AddRowAccepted((object[])values.Clone());
 						}
 					}
 					while (enumerator.MoveNext());
