@@ -18,9 +18,9 @@ using Xunit;
 namespace Quest.FastData.Tests
 {
     /// <summary>
-    /// One test for each job of the library.
+    /// One test for each feature of the library.
     /// </summary>
-    public class JobTests
+    public class FeatureTests
     {
         [Fact]
         public void BuildTableInMemory()
