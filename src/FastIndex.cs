@@ -276,7 +276,7 @@ namespace Quest.FastData
                         // on the same thread.
                         if (oldValue != null && !equal)
                             table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowRemoved, args.NewRow, args.OldRow));
-                        if (args.NewRow[indexColumn] != null && !equal)
+                        if (newValue != null && !equal)
                             table_RowChanged(sender, new FastRowChangedArgs(FastRowChangedArgs.RowOperation.RowAdd, args.NewRow));
                         break;
                     case FastRowChangedArgs.RowOperation.RowMoved:
