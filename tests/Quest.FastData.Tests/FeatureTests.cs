@@ -427,13 +427,7 @@ namespace Quest.FastData.Tests
         [Fact]
         public void SpoolToDisk()
         {
-            FastTable table = new FastTable(true);
-            table.Columns.Add("Id", typeof(int));
-            table.Columns.Add("Name");
-            for (int i = 0; i < 10000; i++)
-            {
-                table.AddRowAccepted(new object[] { i, "Row " + i });
-            }
+            FastTable table = TestTables.Spooled();
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Assert.Equal(10000, table.Count);

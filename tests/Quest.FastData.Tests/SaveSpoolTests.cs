@@ -118,13 +118,7 @@ namespace Quest.FastData.Tests
         [Fact]
         public void EditsToSpooledRowsAreKept()
         {
-            FastTable table = new FastTable(true);
-            table.Columns.Add("Id", typeof(int));
-            table.Columns.Add("Name");
-            for (int i = 0; i < 10000; i++)
-            {
-                table.AddRowAccepted(new object[] { i, "Row " + i });
-            }
+            FastTable table = TestTables.Spooled();
             // Edited on a thread of its own, so that no stack slot of this one keeps the chunk alive.
             Thread editor = new Thread(() => table.Rows[7000]["Name"] = "edited");
             editor.Start();

@@ -25,6 +25,21 @@ namespace Quest.FastData.Tests
         }
 
         /// <summary>
+        /// A table (Id int, Name string) that spools its 10000 accepted rows "Row 0" to "Row 9999" to disk.
+        /// </summary>
+        public static FastTable Spooled()
+        {
+            FastTable table = new FastTable(true);
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Name");
+            for (int i = 0; i < 10000; i++)
+            {
+                table.AddRowAccepted(new object[] { i, "Row " + i });
+            }
+            return table;
+        }
+
+        /// <summary>
         /// Opens a FastTableVisualizerForm on the source and gives its grid.
         /// </summary>
         public static FastTableVisualizerForm Show(object source, out DataGridView grid)
